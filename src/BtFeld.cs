@@ -1,0 +1,15 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ERechnungsPruefer;
+
+/// <summary>
+/// Ein Feld der Regelübersicht: Gruppe, Name, Wert, Ergebnis.
+/// </summary>
+public sealed record BtFeld(string Abschnitt, string Bereich, string Bt, string Name,
+    string Wert, string Ergebnis, string Hinweis = "", int Zeile = 0);
