@@ -24,3 +24,21 @@ public enum ConflictChoice
     Rename,
     Skip,
 }
+
+/// <summary>Das Ergebnis der Prüfung einer Datei.</summary>
+public sealed class CheckResult
+{
+    public InputKind Art { get; init; }
+    public CheckStatus Status { get; set; }
+    /// <summary>Null, wenn die Datei keine E-Rechnung ist.</summary>
+    public InvoiceData? Daten { get; set; }
+    public List<string> Fehler { get; } = [];
+    public List<string> Warnungen { get; } = [];
+    public List<string> Infos { get; } = [];
+    /// <summary>Hinweis auf eine Kleinbetragsrechnung; null, wenn keiner gilt.</summary>
+    public string? Kleinbetragshinweis { get; set; }
+    public List<BtFeld> Felder { get; set; } = [];
+    public bool RegelnGeprueft { get; set; }
+    public string RegelnVersion { get; set; } = "";
+    public bool SchemaGeprueft { get; set; }
+}

@@ -254,7 +254,7 @@ public static class CiiParser
             .FirstOrDefault(i => (string?)i?.Attribute("schemeID") == scheme)?.Value.Trim() ?? "";
     }
 
-    private static string Address(Party p)
+    internal static string Address(Party p)
     {
         // The trim removes the space left when the postcode or city is empty. Empty parts are then
         // left out of the joined address.
@@ -285,14 +285,14 @@ public static class CiiParser
     /// <summary>
     /// Never returns null: a missing element gives "".
     /// </summary>
-    private static string Text(XElement? e, params XName[] path) =>
+    internal static string Text(XElement? e, params XName[] path) =>
         Sel(e, path)?.Value.Trim() ?? "";
 
     /// <summary>
     /// Under NumberStyles.Number with the invariant culture, a comma is taken as a group separator.
     /// So "1,5" reads as 15. Unparsable or missing text gives null.
     /// </summary>
-    private static decimal? Dec(XElement? e, params XName[] path) =>
+    internal static decimal? Dec(XElement? e, params XName[] path) =>
         decimal.TryParse(Text(e, path), NumberStyles.Number, Inv, out var v) ? v : null;
 
     /// <summary>udt-Datumsform format="102" = yyyyMMdd.</summary>

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
-using System.Windows.Controls;
 using UglyToad.PdfPig;
 using Microsoft.Win32;
 using QuestPDF.Fluent;

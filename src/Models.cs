@@ -26,3 +26,5 @@ public sealed record LineRow(
 }
 
 public sealed record FindingRow(string Kind, string Text, Brush Brush);
+
+public sealed record FieldRow(string Label, string Value);

@@ -268,3 +268,105 @@ public static class SchemaValidator
             new("embedded:///" + Path.GetFileName(relativeUri ?? ""));
     }
 }
+
+/// <summary>Eine Meldung des Regellaufs: Regel, Schwere (fatal, error, warning, information), Text und XML-Zeile (0 = unbekannt).</summary>
+public sealed record RegelMeldung(string Id, string Flag, string Text, int Zeile);
+
+/// <summary>Der ganze Prüfablauf für eine Datei: PDF oder XML lesen, Regeln, Schema, Regelsätze, Felder.</summary>
+public static class Checker
+{
+    /// <summary>Dateinamen der eingebetteten Rechnung, in dieser Reihenfolge bevorzugt.</summary>
+    private static readonly string[] Anhaenge = ["factur-x.xml", "zugferd-invoice.xml", "xrechnung.xml"];
+
+    public static CheckResult Check(string path)
+    {
+        byte[] bytes;
+        try { bytes = File.ReadAllBytes(path); }
+        catch (Exception ex) { return Kein(InputKind.Xml, "Die Datei kann nicht gelesen werden: " + ex.Message); }
+
+        bool pdf = bytes.Length >= 4 && Encoding.ASCII.GetString(bytes, 0, 4) == "%PDF";
+        var art = pdf ? InputKind.Pdf : InputKind.Xml;
+        byte[] xml = bytes;
+        if (pdf)
+        {
+            try
+            {
+                using var document = UglyToad.PdfPig.PdfDocument.Open(bytes);
+                var dateien = document.Advanced.TryGetEmbeddedFiles(out var files)
+                    ? files.Where(f => Name(f).EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).ToList()
+                    : [];
+                var datei = dateien.OrderBy(f => Array.IndexOf(Anhaenge, Name(f).ToLowerInvariant()) is var i and >= 0 ? i : Anhaenge.Length)
+                    .FirstOrDefault();
+                if (datei is null)
+                    return Kein(art, "Die PDF-Datei enthält keine eingebettete E-Rechnung (XML).");
+                xml = datei.Bytes.ToArray();
+            }
+            catch (Exception ex)
+            {
+                return Kein(art, "Die PDF-Datei ist beschädigt oder kann nicht gelesen werden: " + ex.Message);
+            }
+        }
+
+        XDocument doc;
+        try
+        {
+            using var reader = System.Xml.XmlReader.Create(new MemoryStream(xml),
+                new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit });
+            doc = XDocument.Load(reader, LoadOptions.SetLineInfo);
+        }
+        catch (Exception ex)
+        {
+            return Kein(art, (pdf ? "Die eingebettete Datei" : "Die Datei") + " ist kein wohlgeformtes XML: " + ex.Message);
+        }
+
+        var root = doc.Root!.Name;
+        bool ubl = root == UblParser.InvoiceNs + "Invoice" || root == UblParser.CreditNoteNs + "CreditNote";
+        if (!ubl && root != CiiParser.Rsm + "CrossIndustryInvoice")
+            return Kein(art, "Das XML ist keine E-Rechnung: Das Wurzelelement ist weder CII (CrossIndustryInvoice) noch UBL (Invoice, CreditNote).");
+
+        var data = ubl ? UblParser.Parse(doc) : CiiParser.Parse(doc);
+        var r = new CheckResult { Art = art, Daten = data };
+        CiiRules.Validate(data, r.Fehler, r.Warnungen, r.Infos);
+
+        if (SchemaValidator.IsAvailable(data.Profil, root))
+        {
+            r.Fehler.AddRange(SchemaValidator.Validate(xml, data.Profil, root).Select(m => "Schema: " + m));
+            r.SchemaGeprueft = true;
+        }
+
+        if (Schematron.Applies(data))
+        {
+            try
+            {
+                foreach (var m in Schematron.Run(xml, data))
+                {
+                    string text = "Regel: " + (m.Zeile > 0 ? $"Zeile {m.Zeile}: " : "") + (m.Id.Length > 0 ? m.Id + ": " : "") + m.Text;
+                    (m.Flag is "fatal" or "error" ? r.Fehler : m.Flag == "warning" ? r.Warnungen : r.Infos).Add(text);
+                }
+                r.RegelnGeprueft = true;
+                r.RegelnVersion = RegelQuelle.Version().Anzeige;
+            }
+            catch (Exception ex)
+            {
+                r.Warnungen.Add("Die Regelprüfung (EN 16931 / XRechnung) konnte nicht ausgeführt werden: " + ex.Message);
+            }
+        }
+
+        r.Felder = FieldList.Build(doc, ubl, r.Fehler, r.Warnungen);
+        r.Status = r.Fehler.Count > 0 ? CheckStatus.Ungueltig : CheckStatus.Gueltig;
+        // Kleinbetragsrechnung bis 250 € brutto (§ 33 UStDV)
+        if (data.Brutto is > 0 and <= 250m)
+            r.Kleinbetragshinweis = "Kleinbetragsrechnung (bis 250 € brutto): Es gelten die vereinfachten Pflichtangaben nach § 33 UStDV.";
+        return r;
+    }
+
+    private static string Name(UglyToad.PdfPig.Content.EmbeddedFile f) =>
+        f.FileSpecification is { Length: > 0 } spec ? spec : f.Name;
+
+    private static CheckResult Kein(InputKind art, string grund)
+    {
+        var r = new CheckResult { Art = art, Status = CheckStatus.KeinZugferd };
+        r.Fehler.Add(grund);
+        return r;
+    }
+}
