@@ -13,7 +13,8 @@ internal static class Testumgebung
     {
         var home = Directory.CreateTempSubdirectory("erp-test-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        // GetFolderPath gibt "" zurück, solange der Ordner fehlt.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
     }
 
     public static string Text(string name) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name));
