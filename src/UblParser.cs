@@ -72,7 +72,7 @@ public static class UblParser
             Zuschlaege = Dec(sum, Cbc + "ChargeTotalAmount"),
             Nachlaesse = Dec(sum, Cbc + "AllowanceTotalAmount"),
             Netto = Dec(sum, Cbc + "TaxExclusiveAmount"),
-            Steuer = tax != null && decimal.TryParse(tax.Value.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : null,
+            Steuer = Dec(tax),
             Brutto = Dec(sum, Cbc + "TaxInclusiveAmount"),
             Angezahlt = Dec(sum, Cbc + "PrepaidAmount"),
             Rundung = Dec(sum, Cbc + "PayableRoundingAmount"),
