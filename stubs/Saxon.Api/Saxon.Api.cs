@@ -79,6 +79,10 @@ public sealed class XsltCompiler
     {
         using var reader = XmlReader.Create(stylesheet, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit },
             BaseUri?.ToString());
+        reader.MoveToContent();
+        var version = reader.GetAttribute("version");
+        if (version != "1.0")
+            throw new XsltException($"XSLT version {version} is not supported here, only 1.0.");
         var xslt = new XslCompiledTransform();
         xslt.Load(reader);
         return new XsltExecutable(xslt);
