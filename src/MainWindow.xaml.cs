@@ -620,10 +620,12 @@ public partial class MainWindow : Window
         // Nach dem Verschieben gibt es die Datei nicht mehr.
         if (moved)
         {
-            // With no file left, the target buttons are disabled by ApplyTargets.
+            // With no file left, the target buttons are disabled by ApplyTargets, and Save, which
+            // needs the path, too.
             _path = null;
             ApplyTargets();
-            SavePdfButton.IsEnabled = PrintButton.IsEnabled = _previewData is not null;
+            SavePdfButton.IsEnabled = false;
+            PrintButton.IsEnabled = _previewData is not null;
         }
 
         if (failed.Count > 0)

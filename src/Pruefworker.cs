@@ -101,6 +101,7 @@ public static class Schematron
         {
             var builder = Proc.NewDocumentBuilder();
             builder.LineNumbering = true; // Zeilennummern für LineOf
+            builder.BaseUri = new Uri("file:///rechnung.xml"); // ein Stream hat keine eigene Adresse
             var doc = builder.Build(new MemoryStream(xml));
             var xp = Proc.NewXPathCompiler();
             var raw = new List<RegelMeldung>();

@@ -43,9 +43,10 @@ public sealed class XdmNode : XdmItem
 
     public override string ToString() => Navigator.OuterXml;
 
-    internal static XdmNode Load(Stream input)
+    internal static XdmNode Load(Stream input, Uri? baseUri = null)
     {
-        using var reader = XmlReader.Create(input, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
+        using var reader = XmlReader.Create(input, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit },
+            baseUri?.ToString());
         return new XdmNode(new XPathDocument(reader).CreateNavigator());
     }
 }
@@ -55,7 +56,11 @@ public sealed class DocumentBuilder
     /// <summary>Line information is always kept.</summary>
     public bool LineNumbering { get; set; }
 
-    public XdmNode Build(Stream input) => XdmNode.Load(input);
+    /// <summary>Required for a stream, which carries no URI of its own.</summary>
+    public Uri? BaseUri { get; set; }
+
+    public XdmNode Build(Stream input) =>
+        XdmNode.Load(input, BaseUri ?? throw new ArgumentException("No base URI supplied for the document."));
 }
 
 public sealed class XPathCompiler
