@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
-
 namespace ERechnungsPruefer;
 
 /// <summary>

@@ -1,16 +1,4 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.InteropServices.ComTypes;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
-using UglyToad.PdfPig;
-using Microsoft.Win32;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 
 namespace ERechnungsPruefer;
 
