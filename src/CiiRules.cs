@@ -22,12 +22,11 @@ public static class CiiRules
     public static void Validate(InvoiceData d, List<string> errors, List<string> warnings, List<string> infos)
     {
         // Das Profil ist bekannt - ein unbekanntes klärt das grundlegende Ergebnis
-        bool kannt = d.Profil is "BASIC" or "EN 16931" or "EXTENDED" or "XRECHNUNG" or "";
         // The empty profile is in the known set, so a missing BT-24 is reported below but line
         // checks still run. MINIMUM is not in the set, so for it line checks are skipped and
         // CheckSums gets false.
-        bool ausErkannt = kannt;
-        bool istVerfasser = d.Profil is "EN 16931" or "EXTENDED" or "XRECHNUNG" or "BASIC";
+        bool bekannt = d.Profil is "BASIC" or "EN 16931" or "EXTENDED" or "XRECHNUNG" or "";
+        bool profilMitPositionen = d.Profil is "EN 16931" or "EXTENDED" or "XRECHNUNG" or "BASIC";
         // Only the empty profile is reported here. An unrecognised non-empty profile passes this
         // check silently.
         if (d.Profil.Length == 0)
@@ -48,7 +47,7 @@ public static class CiiRules
 
         // Bei Steuerpflicht kann eine der Steuernummern fehlen, aber nicht beide
         bool keineSteuer = d.Steuern.Count > 0 && d.Steuern.All(t => t.Kategorie == "O");
-        if (istVerfasser && !keineSteuer && d.Verkaeufer.UstId.Length == 0 && d.Verkaeufer.Steuernummer.Length == 0)
+        if (profilMitPositionen && !keineSteuer && d.Verkaeufer.UstId.Length == 0 && d.Verkaeufer.Steuernummer.Length == 0)
             errors.Add("Beim Verkäufer fehlt die USt-IdNr. oder die Steuernummer (BT-31/BT-32).");
 
         if (!d.Netto.HasValue) errors.Add("Der Gesamtbetrag ohne Umsatzsteuer fehlt (BT-109).");
@@ -58,15 +57,15 @@ public static class CiiRules
         if (!d.Steuer.HasValue && !(d.Profil == "MINIMUM" && d.Steuern.Count == 0))
             warnings.Add("Der Gesamtbetrag der Umsatzsteuer fehlt (BT-110).");
 
-        if (ausErkannt)
+        if (bekannt)
             CheckLines(d, errors);
-        CheckSums(d, errors, ausErkannt);
+        CheckSums(d, errors, bekannt);
         CheckAllowances(d, errors);
         CheckTaxes(d, errors, warnings);
 
-        if (istVerfasser && d.ZahlartCode is "58" or "30" && d.Iban.Length == 0)
+        if (profilMitPositionen && d.ZahlartCode is "58" or "30" && d.Iban.Length == 0)
             errors.Add("Bei Überweisung fehlt die IBAN des Zahlungsempfängers (BT-84).");
-        if (d.ZahlartCode.Length == 0 && istVerfasser)
+        if (d.ZahlartCode.Length == 0 && profilMitPositionen)
             warnings.Add("Es ist keine Zahlungsart angegeben (BT-81).");
 
         // Die deutsche Regel, nach der eine Rechnung das Liefer- oder Leistungsdatum angeben sollte
@@ -119,10 +118,10 @@ public static class CiiRules
     // Abschluss
     // ------------------------------------------------------------------
 
-    private static void CheckSums(InvoiceData d, List<string> errors, bool hatLines)
+    private static void CheckSums(InvoiceData d, List<string> errors, bool positionenGeprueft)
     {
         var betragspositionen = d.Positionen.Where(p => p.IstBetragsposition).ToList();
-        if (hatLines && betragspositionen.Count > 0)
+        if (positionenGeprueft && betragspositionen.Count > 0)
         {
             // The sum is compared only when every amount line has a net amount. A missing one is
             // already reported by CheckLines.
