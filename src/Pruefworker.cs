@@ -105,8 +105,8 @@ public static class Schematron
             var doc = builder.Build(new MemoryStream(xml));
             var xp = Proc.NewXPathCompiler();
             var raw = new List<RegelMeldung>();
-            // report yields lazily, so every transformation runs inside the lock.
-            foreach (var e in report(files, doc))
+            // Report yields lazily, so every transformation runs inside the lock.
+            foreach (var e in Report(files, doc))
             {
                 // An assertion without a flag counts as an error.
                 string flag = ((string?)e.Attribute("flag") ?? "error").ToLowerInvariant();
@@ -125,7 +125,7 @@ public static class Schematron
         }
     }
 
-    private static IEnumerable<XElement> report(List<string> files, Saxon.Api.XdmNode doc)
+    private static IEnumerable<XElement> Report(List<string> files, Saxon.Api.XdmNode doc)
     {
         foreach (var file in files)
         {

@@ -47,7 +47,7 @@ public partial class SettingsWindow : Window
         {
             var neu = await RegelAktualisierung.NeuesteAsync();
             // An equal tag means the newest rules are already in use, so nothing is offered.
-            if (neu.Tag == RegelQuelle.Version().Item1)
+            if (neu.Tag == RegelQuelle.Version().Tag)
             {
                 RulesStatus.Text = "Die Prüfregeln sind aktuell.";
                 return;
