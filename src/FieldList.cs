@@ -413,24 +413,24 @@ public static class FieldList
         var bts = new HashSet<string>(StringComparer.Ordinal);
         // The optional second number keeps sub-keys such as BT-125-1 or BT-34-1 whole; they do not
         // also mark BT-125 or BT-34.
-        foreach (Match m in System.Text.RegularExpressions.Regex.Matches(message, @"BT-\d+(?:-\d+)?"))
+        foreach (Match m in Regex.Matches(message, @"BT-\d+(?:-\d+)?"))
             bts.Add(m.Value);
         // \d+ takes the whole number, so BR-DE-21 does not hit the entry for BR-DE-2. Rules with
         // other prefixes, and rules absent from RuleFields, add no BTs.
-        foreach (Match m in System.Text.RegularExpressions.Regex.Matches(message, @"BR-(?:CO|DE|S)-\d+"))
+        foreach (Match m in Regex.Matches(message, @"BR-(?:CO|DE|S)-\d+"))
             if (RuleFields.TryGetValue(m.Value, out var rb))
                 bts.UnionWith(rb);
         // This is anchored at the start; the position is everything up to the first colon, e.g.
         // "Position 12: …" gives "12".
-        var pos = System.Text.RegularExpressions.Regex.Match(message, @"^Position ([^:]+):");
+        var pos = Regex.Match(message, @"^Position ([^:]+):");
         // Line numbers come only from messages starting with "Schema: Zeile n:" or "Regel: Zeile
         // n:". Both patterns are anchored at the start, so a message cannot carry both a line
         // prefix and a position prefix.
-        var line = System.Text.RegularExpressions.Regex.Match(message, @"^(?:Schema|Regel): Zeile (\d+):");
+        var line = Regex.Match(message, @"^(?:Schema|Regel): Zeile (\d+):");
         // The line prefix and every " in namespace '…'" fragment are removed from the displayed
         // text; a position prefix stays in it.
-        var text = System.Text.RegularExpressions.Regex.Replace(
-            System.Text.RegularExpressions.Regex.Replace(message, @"^(?:Schema|Regel): Zeile \d+: ", ""),
+        var text = Regex.Replace(
+            Regex.Replace(message, @"^(?:Schema|Regel): Zeile \d+: ", ""),
             " in namespace '[^']*'", "");
         // This is a test on the German wording. Any message containing " fehlt", " fehlen" or
         // "nicht angegeben" counts as reporting a missing value, including forms such as "
@@ -533,7 +533,7 @@ public static class FieldList
             // Empty or whitespace-only nodes produce no row, so a present but blank element looks
             // the same as an absent one.
             if (text.Length == 0) continue;
-            int line = o is System.Xml.IXmlLineInfo li && li.HasLineInfo() ? li.LineNumber : 0;
+            int line = o is IXmlLineInfo li && li.HasLineInfo() ? li.LineNumber : 0;
             // Binary content is replaced by its Base64 length, formatted with the group separator
             // of the current culture. Other text over 300 characters is cut to 240 plus the
             // remaining count, e.g. 1000 characters show 240 and "(+760 Zeichen)". Text of 241 to

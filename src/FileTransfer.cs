@@ -62,7 +62,7 @@ public static class FileTransfer
             catch (UnauthorizedAccessException)
             {
                 // Per-folder failures are recorded and the loop goes on with the next folder.
-                outcomes.Add(new TransferOutcome(folder, false, $"Zugriff verweigert: Für diesen Ordner fehlen die Schreibrechte.")); }
+                outcomes.Add(new TransferOutcome(folder, false, "Zugriff verweigert: Für diesen Ordner fehlen die Schreibrechte.")); }
             catch (Exception ex)
             {
                 outcomes.Add(new TransferOutcome(folder, false, ex.Message));

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             TrySave();
             // A release counts as newer only when its tag sorts after the installed version by
             // ordinal string comparison. An equal tag shows no hint.
-            if (string.CompareOrdinal(release.Tag, RegelQuelle.Version().Item1) > 0)
+            if (string.CompareOrdinal(release.Tag, RegelQuelle.Version().Tag) > 0)
             {
                 _newRules = release;
                 RulesHintText.Text = $"Neue Prüfregeln verfügbar ({release.Tag}). Mit den aktuellen Regeln kann das Ergebnis von der amtlichen Prüfung abweichen.";
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         try
         {
             await RegelAktualisierung.InstallierenAsync(_newRules);
-            RulesHintText.Text = $"Die Prüfregeln wurden aktualisiert ({RegelQuelle.Version().Item2}). Sie gelten ab der nächsten Prüfung.";
+            RulesHintText.Text = $"Die Prüfregeln wurden aktualisiert ({RegelQuelle.Version().Anzeige}). Sie gelten ab der nächsten Prüfung.";
             RulesHintUpdate.Visibility = Visibility.Collapsed;
             RulesHintLater.Content = "Schließen";
             // Clearing the release makes any later click on the update button return immediately.
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
             // discount 5 → "10 % (−5,00 € je Einheit)". A positive discount is shown with a minus
             // sign.
             var prozent = p.Bruttopreis > 0 ? Math.Abs(p.Preisnachlass / p.Bruttopreis.Value * 100).ToString("0.##", De) + " % " : "";
-            teile.Add($"{prozent}" + $"({(p.Preisnachlass > 0 ? "−" : "+")}{Money(Math.Abs(p.Preisnachlass))} je Einheit)");
+            teile.Add($"{prozent}({(p.Preisnachlass > 0 ? "−" : "+")}{Money(Math.Abs(p.Preisnachlass))} je Einheit)");
         }
         if (p.ZuAbschlaege.Count > 0)
             teile.Add(p.Positionsnachlass == 0
@@ -432,7 +432,7 @@ public partial class MainWindow : Window
             z.Prozent is { } pr ? pr.ToString("0.##", De) + " %" : "",
             z.Basis is { } b ? "auf " + MoneyCur(b, currency) : ""
         };
-        var anteil = Join2(teile);
+        var anteil = JoinSpaced(teile);
         // The sign comes from IstZuschlag, not from the sign of the amount.
         var betrag = (z.IstZuschlag ? "+" : "−") + MoneyCur(z.Betrag, currency) + (z.Grund.Length > 0 ? " (" + z.Grund + ")" : "");
         // E.g. 3 %, base 100, amount 3, allowance → "3 % auf 100,00 €: −3,00 €". Without percent
@@ -455,11 +455,11 @@ public partial class MainWindow : Window
         // The remainder is shown only when both the payable amount and the discount amount are
         // known. E.g. 1000 − 20 → "dann zu zahlen: 980,00 €".
         var rest = d.Zahlbetrag is { } z && s.Betrag is { } m ? ", dann zu zahlen: " + MoneyCur(z - m, d.Waehrung) : "";
-        return "bei Zahlung " + Join2(bis, tage) + ": " + Join2(anteil, betrag) + rest;
+        return "bei Zahlung " + JoinSpaced(bis, tage) + ": " + JoinSpaced(anteil, betrag) + rest;
     }
 
     // Teile mit einem Leerzeichen verbinden, leere Teile weglassen.
-    static string Join2(params string[] parts) => string.Join(" ", parts.Where(p => p.Length > 0));
+    static string JoinSpaced(params string[] parts) => string.Join(" ", parts.Where(p => p.Length > 0));
 
     private static BitmapImage ToBitmap(byte[] png)
     {
@@ -565,10 +565,8 @@ public partial class MainWindow : Window
     {
         var hasFile = _path is not null && File.Exists(_path);
         // Ziele must hold at least two entries, or this throws.
-        var z1 = _settings.Ziele[0];
-        var z2 = _settings.Ziele[1];
-        ConfigureTarget(Target1Button, z1, hasFile);
-        ConfigureTarget(Target2Button, z2, hasFile);
+        ConfigureTarget(Target1Button, _settings.Ziele[0], hasFile);
+        ConfigureTarget(Target2Button, _settings.Ziele[1], hasFile);
         OtherButton.IsEnabled = hasFile;
     }
 
