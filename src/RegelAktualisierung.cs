@@ -14,7 +14,7 @@ public static class RegelAktualisierung
     private const string GitHub = "https://api.github.com/repos/itplr-kosit/validator-configuration-xrechnung/releases/latest";
 
     /// <summary>Die Regeldateien, die Schematron.Run verwendet.</summary>
-    private static readonly string[] Dateien =
+    internal static readonly string[] Dateien =
         ["EN16931-CII-validation.xsl", "EN16931-UBL-validation.xsl", "XRechnung-CII-validation.xsl", "XRechnung-UBL-validation.xsl"];
 
     private static readonly HttpClient Http = CreateClient();
@@ -58,9 +58,10 @@ public static class RegelAktualisierung
             using var s = entry.Open();
             var ms = new MemoryStream();
             s.CopyTo(ms);
-            try { Schematron.Probe(new MemoryStream(ms.ToArray())); }
+            var bytes = ms.ToArray();
+            try { Schematron.Probe(new MemoryStream(bytes)); }
             catch (Exception ex) { throw new InvalidDataException("Die Regeldatei " + name + " lässt sich nicht übersetzen: " + ex.Message, ex); }
-            inhalt[name] = ms.ToArray();
+            inhalt[name] = bytes;
         }
 
         var ordner = RegelQuelle.SchreibOrdner;
